@@ -211,9 +211,9 @@ namespace HeroWobbly
 
             // Sampled every frame; TickPowers lets go of the prop once this turns false.
             pullHeld = (Hero.Primary == Ability.Pull && pad.Trigger) || (Hero.Utility == Ability.Pull && pad.Held(PadX));
-            // For a Zip primary the trigger swings: a new press attaches and release ends the
+            // For a Swing primary the trigger swings: a new press attaches and release ends the
             // swing.
-            if (Hero.Primary == Ability.Zip)
+            if (Hero.Primary == Ability.Swing)
             {
                 if (pad.Trigger && !pad.PreviousTrigger)
                 {
