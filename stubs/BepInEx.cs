@@ -35,8 +35,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            if (info == null)
-                throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", info.GUID + ".cfg"), info);
         }
@@ -47,15 +45,15 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogError(object data) { Write("Error", data); }
 
         // Both levels go to standard output, as they share BepInEx's one console window.
-        private void Write(string level, object data) { Console.WriteLine("[" + level + " : " + SourceName + "] " + data); }
+        private void Write(string level, object data) { Console.WriteLine("[" + level + " : " + sourceName + "] " + data); }
     }
 }
 
@@ -74,8 +72,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0)
-                throw new ArgumentException("minValue must not exceed maxValue.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -132,24 +128,17 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private readonly ConfigFile file;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
             : base(section, key, typeof(T), defaultValue, description)
         {
-            this.file = file;
             value = (T)Clamp(defaultValue);
         }
 
         public override object BoxedValue { get { return value; } }
 
-        // A value set in code is clamped and saved, like one read from the file.
-        public T Value
-        {
-            get { return value; }
-            set { this.value = (T)Clamp(value); file.Save(); }
-        }
+        public T Value { get { return value; } }
 
         // Takes the text a user wrote in the file; text that does not parse keeps the default.
         internal void Load(string text)
@@ -188,7 +177,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(section, key, defaultValue, description ?? new ConfigDescription(""));
             if (written.TryGetValue((section, key), out string text))
                 entry.Load(text);
             entries.Add(entry);
