@@ -1,4 +1,4 @@
-// Stand-in for Wobbly Life's own classes (global namespace, as in the game's assembly): the local
+// Stand-in for the game's own classes (global namespace, as in the game's assembly): the local
 // player's controller, camera and input manager, and its character with ragdoll body, movement and
 // knockout. Only what the plugin calls and patches, and what a host needs to spawn a player.
 using System.Collections.Generic;
