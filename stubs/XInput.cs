@@ -18,5 +18,4 @@ public static class XInputPads
     {
         XInputStubSet(slot, buttons, leftTrigger, rightTrigger, leftX, leftY);
     }
-
 }
