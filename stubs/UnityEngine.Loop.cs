@@ -16,8 +16,7 @@ namespace UnityEngine
     // Unity's key codes, as far as anyone here presses them.
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+        None = 0, F8 = 289
     }
 
     public static class Input
