@@ -101,7 +101,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf { get { return selfActive; } }
         public bool activeInHierarchy { get { return selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -411,8 +410,6 @@ namespace UnityEngine
             Vector3 p = parentTransform == null ? point : parentTransform.InverseTransformPoint(point);
             return Divide(Quaternion.Inverse(localRotation) * (p - localPosition), localScale);
         }
-
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
 

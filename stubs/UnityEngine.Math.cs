@@ -202,7 +202,6 @@ namespace UnityEngine
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-        public float xMax { get { return x + width; } }
         public float yMax { get { return y + height; } }
 
         public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height); }
@@ -217,7 +216,6 @@ namespace UnityEngine
         public Vector3 origin { get; set; }
         public Vector3 direction { get { return dir; } set { dir = value.normalized; } }
 
-        public Vector3 GetPoint(float distance) { return origin + dir * distance; }
     }
 
     // An axis-aligned box in world space.
@@ -241,13 +239,11 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public const float Infinity = float.PositiveInfinity;
 
         public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
         public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
-        public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
         public static float Abs(float f) { return Math.Abs(f); }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }

@@ -109,7 +109,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) { return shader && Array.IndexOf(shader.Properties, name) >= 0; }
         public void SetFloat(string name, float value) { floats[name] = value; }
-        public float GetFloat(string name) { return floats.TryGetValue(name, out float value) ? value : 0f; }
     }
 
     public class Texture : Object { }
