@@ -90,7 +90,7 @@ namespace HeroWobbly
             for (int side = -1; side <= 1; side += 2)
             {
                 var q = Quaternion.Euler(0, side * 20, side * -18);
-                // The eyes of unmasked heroes are taller; each white lens sits slightly in front
+                // The eyes of masked heroes are taller; each white lens sits slightly in front
                 // of its black rim so it stays visible.
                 Shape(PrimitiveType.Sphere, head2, new Vector3(side * .19f, .07f, .423f), q, new Vector3(.29f, mask ? .16f : .29f, .055f), black);
                 Shape(PrimitiveType.Sphere, head2, new Vector3(side * .19f, .077f, .448f), q, new Vector3(.225f, mask ? .1f : .21f, .028f), white);

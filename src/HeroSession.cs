@@ -157,6 +157,7 @@ namespace HeroWobbly
                     {
                         jumpQueued = true;
                         queuedJumpScale = 1.3f;
+                        jumpAfter = Time.time + 0.6f;
                     }
                     break;
                 case Ability.Flight:

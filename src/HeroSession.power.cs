@@ -239,7 +239,8 @@ namespace HeroWobbly
             {
                 Activate(Hero.Utility, 2);
             }
-            // Jumps are refused for 0.6 s after one. While flying, A rises instead.
+            // Jumps, and the wall grip that would brake one, are refused for 0.6 s after one. While
+            // flying, A rises instead.
             if (pad.DownNow(PadA) && !flying && Time.time >= jumpAfter && (Movement.IsGrounded() || climbing || swinging || zipping))
             {
                 // Jumps and rescues are only queued here; TickPowers applies them.
@@ -506,7 +507,7 @@ namespace HeroWobbly
                 Vector3 forward = Vector3.ProjectOnPlane(view.transform.forward, Vector3.up).normalized;
                 Drive(forward * 17f + Vector3.down * 2.7f, true);
             }
-            else if (pad.Held(PadB) && Hero.Defense == Ability.Climb && !swinging && !zipping)
+            else if (pad.Held(PadB) && Hero.Defense == Ability.Climb && !swinging && !zipping && Time.time >= jumpAfter)
             {
                 Climb();
             }
@@ -525,6 +526,8 @@ namespace HeroWobbly
                 if (!pullHeld || toward.magnitude > owner.WebRange.Value || Time.time > webFlashUntil || toward.magnitude < 1.1f)
                 {
                     pullBody = null;
+                    // The rest of the window would draw the web to where the prop was first hit.
+                    webFlashUntil = 0f;
                 }
                 else
                 {

@@ -83,19 +83,25 @@ namespace HeroWobbly.Tests
             Host.Hold(0, 0);
             Host.View(0).Pitch = 0f;
             Host.Hold(0, 0, 20);
+            // Let go, the web is gone, not left pointing at where the crate was first hit.
+            Assert.False(Web().enabled);
             Host.Tap(0, Controls.X);
             Assert.Contains("Pull works on loose props, not scenery or other players.", Host.Hud(0));
         }
 
         [Fact]
-        public void WallClimbRaisesTheHip()
+        public void WallClimbRaisesTheHipAndJumpsOffStillGripping()
         {
             Power(0);
-            // A wall 1.3 m ahead.
-            Host.Block(new Vector3(0f, 3f, 1.5f), new Vector3(4f, 6f, 0.4f));
+            // A tall wall 1.3 m ahead.
+            Host.Block(new Vector3(0f, 10f, 1.5f), new Vector3(4f, 20f, 0.4f));
             Host.Hold(0, Controls.B, 25, ly: short.MaxValue);
             Assert.Contains("CLIMBING", Host.Hud(0));
             Assert.True(Hip.position.y > 2f);
+            // With B still held, the grip must not brake the jump away.
+            Host.Hold(0, Controls.B | Controls.A, 1);
+            Host.Hold(0, Controls.B, 10);
+            Assert.True(Hip.velocity.y > 12f);
         }
 
         [Fact]
