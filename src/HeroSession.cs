@@ -9,16 +9,6 @@ namespace HeroWobbly
         // Physics layer 2 (Ignore Raycast) is left out of every query.
         const int QueryMask = ~(1 << 2);
 
-        // Button bits as reported by the pad.
-        const int PadUp = 1;
-        const int PadDown = 2;
-        const int PadLeft = 4;
-        const int PadRight = 8;
-        const int PadA = 4096;
-        const int PadB = 8192;
-        const int PadX = 16384;
-        const int PadY = 32768;
-
         // Events reported by HeroState.ReadButtons.
         const int ToggleEvent = 1;
         const int NextHeroEvent = 2;

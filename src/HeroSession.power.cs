@@ -180,7 +180,7 @@ namespace HeroWobbly
                 }
                 Notify(Hero.Name + " selected. " + (state.Enabled ? "Powers ready!" : "Tap LB to activate."));
             }
-            if (pad.DownNow(PadLeft))
+            if (pad.DownNow(Controls.Left))
             {
                 help = !help;
             }
@@ -198,7 +198,7 @@ namespace HeroWobbly
                 return;
             }
 
-            if (pad.DownNow(PadRight))
+            if (pad.DownNow(Controls.Right))
             {
                 suitWanted = !suitWanted;
                 RefreshCostume();
@@ -210,7 +210,7 @@ namespace HeroWobbly
             }
 
             // Sampled every frame; TickPowers lets go of the prop once this turns false.
-            pullHeld = (Hero.Primary == Ability.Pull && pad.Trigger) || (Hero.Utility == Ability.Pull && pad.Held(PadX));
+            pullHeld = (Hero.Primary == Ability.Pull && pad.Trigger) || (Hero.Utility == Ability.Pull && pad.Held(Controls.X));
             // For a Swing primary the trigger swings: a new press attaches and release ends the
             // swing.
             if (Hero.Primary == Ability.Swing)
@@ -231,28 +231,28 @@ namespace HeroWobbly
                 // trigger is held.
                 Activate(Hero.Primary, 0);
             }
-            if (pad.DownNow(PadY))
+            if (pad.DownNow(Controls.Y))
             {
                 Activate(Hero.Secondary, 1);
             }
-            if (pad.DownNow(PadX))
+            if (pad.DownNow(Controls.X))
             {
                 Activate(Hero.Utility, 2);
             }
             // Jumps, and the wall grip that would brake one, are refused for 0.6 s after one. While
             // flying, A rises instead.
-            if (pad.DownNow(PadA) && !flying && Time.time >= jumpAfter && (Movement.IsGrounded() || climbing || swinging || zipping))
+            if (pad.DownNow(Controls.A) && !flying && Time.time >= jumpAfter && (Movement.IsGrounded() || climbing || swinging || zipping))
             {
                 // Jumps and rescues are only queued here; TickPowers applies them.
                 jumpQueued = true;
                 queuedJumpScale = 1f;
                 jumpAfter = Time.time + 0.6f;
             }
-            if (pad.DownNow(PadUp))
+            if (pad.DownNow(Controls.Up))
             {
                 StartSense();
             }
-            if (pad.DownNow(PadDown))
+            if (pad.DownNow(Controls.Down))
             {
                 rescueQueued = true;
             }
@@ -379,7 +379,7 @@ namespace HeroWobbly
             // && binds tighter than ||, so each line is one self-contained condition.
             if (swinging || zipping || climbing || flying || Time.time < dashUntil
                 || Hero.Primary == Ability.Speed && pad.Trigger
-                || Hero.Defense == Ability.Glide && pad.Held(PadB)
+                || Hero.Defense == Ability.Glide && pad.Held(Controls.B)
                 || Time.time < travelUntil && !Movement.IsGrounded())
             {
                 input.horizontal = input.vertical = 0f;
@@ -474,11 +474,11 @@ namespace HeroWobbly
                 else
                 {
                     Vector3 desired = (view.transform.forward * pad.Vertical + view.transform.right * pad.Horizontal);
-                    if (pad.Held(PadA))
+                    if (pad.Held(Controls.A))
                     {
                         desired += Vector3.up;
                     }
-                    if (pad.Held(PadB))
+                    if (pad.Held(Controls.B))
                     {
                         desired += Vector3.down;
                     }
@@ -502,12 +502,12 @@ namespace HeroWobbly
                     EffectLine(Hip.position, Hip.position - Hip.velocity * 0.1f + Vector3.up * 0.1f, 0.18f, 0.06f);
                 }
             }
-            else if (Hero.Defense == Ability.Glide && pad.Held(PadB) && !Movement.IsGrounded())
+            else if (Hero.Defense == Ability.Glide && pad.Held(Controls.B) && !Movement.IsGrounded())
             {
                 Vector3 forward = Vector3.ProjectOnPlane(view.transform.forward, Vector3.up).normalized;
                 Drive(forward * 17f + Vector3.down * 2.7f, true);
             }
-            else if (pad.Held(PadB) && Hero.Defense == Ability.Climb && !swinging && !zipping && Time.time >= jumpAfter)
+            else if (pad.Held(Controls.B) && Hero.Defense == Ability.Climb && !swinging && !zipping && Time.time >= jumpAfter)
             {
                 Climb();
             }
@@ -538,7 +538,7 @@ namespace HeroWobbly
                 }
             }
             // Guard pulses every 0.15 s while B is held.
-            if (Hero.Defense == Ability.Guard && pad.Held(PadB) && !flying && Time.time >= nextGuard)
+            if (Hero.Defense == Ability.Guard && pad.Held(Controls.B) && !flying && Time.time >= nextGuard)
             {
                 nextGuard = Time.time + 0.15f;
                 Guard();

@@ -197,7 +197,6 @@ namespace HeroWobbly
 
     sealed class HeroState
     {
-        private const int LeftShoulder = 0x0100, RightShoulder = 0x0200;
         public int Index { get; private set; }
         public bool Enabled;
         /// <summary>
@@ -222,10 +221,10 @@ namespace HeroWobbly
         /// </summary>
         public int ReadButtons(Controls pad)
         {
-            int count = 0;
-            if (pad.DownNow(LeftShoulder)) { Toggle(); count |= 1; }
-            if (pad.DownNow(RightShoulder)) { Next(); count |= 2; }
-            return count;
+            int events = 0;
+            if (pad.DownNow(Controls.LB)) { Toggle(); events |= 1; }
+            if (pad.DownNow(Controls.RB)) { Next(); events |= 2; }
+            return events;
         }
         /// <summary>
         /// Slot must be 0 to 2. Any other value returns false and leaves the timers untouched.
