@@ -13,7 +13,7 @@ namespace HeroWobbly
         private readonly HashSet<Renderer> ours = new HashSet<Renderer>();
         private readonly List<Material> materials = new List<Material>();
         private readonly List<Mesh> meshes = new List<Mesh>();
-        private Material red, blue, black, white, gold;
+        private Material main, second, black, white, gold;
         private bool replaceBody;
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace HeroWobbly
 
         private void Build()
         {
-            red = MakeMaterial(HeroSession.ColorOf(hero.MainColor)); blue = MakeMaterial(HeroSession.ColorOf(hero.SecondColor)); black = MakeMaterial(new Color(.012f, .015f, .025f)); white = MakeMaterial(new Color(.96f, .98f, 1)); gold = MakeMaterial(new Color(1, .73f, .12f));
+            main = MakeMaterial(HeroSession.ColorOf(hero.MainColor)); second = MakeMaterial(HeroSession.ColorOf(hero.SecondColor)); black = MakeMaterial(new Color(.012f, .015f, .025f)); white = MakeMaterial(new Color(.96f, .98f, 1)); gold = MakeMaterial(new Color(1, .73f, .12f));
             var body = character.GetPlayerBody(); var head = body.GetHead(); int count = 0;
             foreach (var part in body.GetRagdollParts())
             {
@@ -44,7 +44,7 @@ namespace HeroWobbly
                 string name = part.name.ToLowerInvariant(); bool lower = name.Contains("leg") || name.Contains("hip") || name.Contains("upperarm") || name.Contains("thigh");
                 // Leg, hip, thigh and upper-arm parts get the second color; the head and
                 // everything else get the main color.
-                Material material = part == head ? red : (lower ? blue : red);
+                Material material = part == head ? main : (lower ? second : main);
                 foreach (var collider in rigidbody.GetComponents<Collider>()) if (collider && !collider.isTrigger)
                 {
                     var sphere = collider as SphereCollider; var capsule = collider as CapsuleCollider; var box = collider as BoxCollider;
@@ -73,7 +73,7 @@ namespace HeroWobbly
             // For non-sphere colliders the radius comes from world bounds, divided by the bone's X
             // scale to get back to local units; the divisor is at least 0.01 to avoid dividing by
             // zero.
-            if (collider && !(collider is SphereCollider)) { var b = collider.bounds; radius = Mathf.Max(b.extents.x, collider.bounds.extents.z) / Mathf.Max(.01f, Mathf.Abs(t.lossyScale.x)) * 1.05f; }
+            if (collider && !(collider is SphereCollider)) { var b = collider.bounds; radius = Mathf.Max(b.extents.x, b.extents.z) / Mathf.Max(.01f, Mathf.Abs(t.lossyScale.x)) * 1.05f; }
             // Keeps the mask between 0.12 and 0.8 so an odd collider can't make it vanish or
             // engulf the body.
             radius = Mathf.Clamp(radius, .12f, .8f);
@@ -82,22 +82,22 @@ namespace HeroWobbly
             Quaternion rotation = Quaternion.Inverse(t.rotation) * Quaternion.LookRotation(character.GetPlayerForward(), Vector3.up);
             // These heroes show a skin-colored face with separate hair or helmet; the rest get a
             // full-head mask in the main color.
-            bool mask = hero.Name == "Superman" || hero.Name == "Thor" || hero.Name == "Aquaman" || hero.Name == "Wonder Woman" || hero.Name == "Doctor Strange" || hero.Name == "Scarlet Witch";
-            Material headMaterial = mask ? MakeMaterial(new Color(.9f, .66f, .46f)) : red;
-            var maskRoot = Shape(PrimitiveType.Sphere, t, local, rotation, Vector3.one * radius * 2, headMaterial); Transform head2 = maskRoot.transform;
-            if (mask) Shape(PrimitiveType.Sphere, head2, new Vector3(0, .29f, -.05f), Quaternion.identity, new Vector3(.95f, .45f, .87f), hero.Name == "Thor" ? gold : black);
-            if (hero.Name == "Iron Man") Shape(PrimitiveType.Sphere, head2, new Vector3(0, 0, .25f), Quaternion.identity, new Vector3(.8f, .86f, .56f), gold);
+            bool showsFace = hero.Name == "Superman" || hero.Name == "Thor" || hero.Name == "Aquaman" || hero.Name == "Wonder Woman" || hero.Name == "Doctor Strange" || hero.Name == "Scarlet Witch";
+            Material headMaterial = showsFace ? MakeMaterial(new Color(.9f, .66f, .46f)) : main;
+            Transform headShape = Shape(PrimitiveType.Sphere, t, local, rotation, Vector3.one * radius * 2, headMaterial).transform;
+            if (showsFace) Shape(PrimitiveType.Sphere, headShape, new Vector3(0, .29f, -.05f), Quaternion.identity, new Vector3(.95f, .45f, .87f), hero.Name == "Thor" ? gold : black);
+            if (hero.Name == "Iron Man") Shape(PrimitiveType.Sphere, headShape, new Vector3(0, 0, .25f), Quaternion.identity, new Vector3(.8f, .86f, .56f), gold);
             for (int side = -1; side <= 1; side += 2)
             {
                 var q = Quaternion.Euler(0, side * 20, side * -18);
                 // The eyes of masked heroes are taller; each white lens sits slightly in front
                 // of its black rim so it stays visible.
-                Shape(PrimitiveType.Sphere, head2, new Vector3(side * .19f, .07f, .423f), q, new Vector3(.29f, mask ? .16f : .29f, .055f), black);
-                Shape(PrimitiveType.Sphere, head2, new Vector3(side * .19f, .077f, .448f), q, new Vector3(.225f, mask ? .1f : .21f, .028f), white);
-                if (hero.Symbol == "bat" || hero.Symbol == "claw") Shape(PrimitiveType.Capsule, head2, new Vector3(side * .29f, .51f, -.04f), Quaternion.Euler(0, 0, side * -12), new Vector3(.15f, .21f, .16f), red);
-                if (hero.Symbol == "bolt") Line(head2, new[] { new Vector3(side * .44f, .1f, .1f), new Vector3(side * .66f, .21f, .1f), new Vector3(side * .55f, -.04f, .1f) }, .06f, gold);
+                Shape(PrimitiveType.Sphere, headShape, new Vector3(side * .19f, .07f, .423f), q, new Vector3(.29f, showsFace ? .16f : .29f, .055f), black);
+                Shape(PrimitiveType.Sphere, headShape, new Vector3(side * .19f, .077f, .448f), q, new Vector3(.225f, showsFace ? .1f : .21f, .028f), white);
+                if (hero.Symbol == "bat" || hero.Symbol == "claw") Shape(PrimitiveType.Capsule, headShape, new Vector3(side * .29f, .51f, -.04f), Quaternion.Euler(0, 0, side * -12), new Vector3(.15f, .21f, .16f), main);
+                if (hero.Symbol == "bolt") Line(headShape, new[] { new Vector3(side * .44f, .1f, .1f), new Vector3(side * .66f, .21f, .1f), new Vector3(side * .55f, -.04f, .1f) }, .06f, gold);
             }
-            if (hero.Symbol == "crown" || hero.Symbol == "W") Line(head2, new[] { new Vector3(-.4f, .3f, .32f), new Vector3(-.23f, .5f, .32f), new Vector3(0, .23f, .47f), new Vector3(.23f, .5f, .32f), new Vector3(.4f, .3f, .32f) }, .07f, hero.Symbol == "W" ? gold : red);
+            if (hero.Symbol == "crown" || hero.Symbol == "W") Line(headShape, new[] { new Vector3(-.4f, .3f, .32f), new Vector3(-.23f, .5f, .32f), new Vector3(0, .23f, .47f), new Vector3(.23f, .5f, .32f), new Vector3(.4f, .3f, .32f) }, .07f, hero.Symbol == "W" ? gold : main);
             if (hero.Symbol != "spider") return;
             for (int line = 0; line < 8; line++)
             {
@@ -106,7 +106,7 @@ namespace HeroWobbly
                 // poles where all eight would converge into a blot; radius 0.505 sits just outside
                 // the unit sphere's surface.
                 for (int i = 0; i < points.Length; i++) { float latitude = -1.4765486f + 2.953097f * i / (points.Length - 1); points[i] = new Vector3(Mathf.Cos(latitude) * Mathf.Sin(longitude), Mathf.Sin(latitude), Mathf.Cos(latitude) * Mathf.Cos(longitude)) * .505f; }
-                Line(head2, points, .008f, black);
+                Line(headShape, points, .008f, black);
             }
             for (int ring = -2; ring <= 2; ring++)
             {
@@ -116,7 +116,7 @@ namespace HeroWobbly
                 // 33 points over a full turn close the ring, because the last point equals the
                 // first.
                 for (int i = 0; i < points.Length; i++) { float longitude = i * Mathf.PI * 2 / (points.Length - 1); points[i] = new Vector3(Mathf.Cos(latitude) * Mathf.Sin(longitude), Mathf.Sin(latitude), Mathf.Cos(latitude) * Mathf.Cos(longitude)) * .506f; }
-                Line(head2, points, .008f, black);
+                Line(headShape, points, .008f, black);
             }
         }
         private void Emblem(Transform hip)
@@ -152,13 +152,13 @@ namespace HeroWobbly
         }
         private void HeroEmblem(Transform hip)
         {
-            var root = DetailRoot(hip, "HeroWobbly Emblem"); Vector3 c = new Vector3(0, .24f, .265f); var dark = MakeMaterial(HeroSession.ColorOf(hero.EnergyColor));
+            var root = DetailRoot(hip, "HeroWobbly Emblem"); Vector3 c = new Vector3(0, .24f, .265f); var energy = MakeMaterial(HeroSession.ColorOf(hero.EnergyColor));
             if (hero.Symbol == "reactor" || hero.Symbol == "ring" || hero.Symbol == "lantern")
             {
                 // 25 points spaced at 15 degrees close the circle, because the last point equals
                 // the first.
                 var ring = new Vector3[25]; for (int i = 0; i < ring.Length; i++) { float angle = i * Mathf.PI / 12; ring[i] = c + new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0) * .105f; }
-                Line(root, ring, .026f, dark); Shape(PrimitiveType.Sphere, root, c, Quaternion.identity, new Vector3(.08f, .08f, .025f), white);
+                Line(root, ring, .026f, energy); Shape(PrimitiveType.Sphere, root, c, Quaternion.identity, new Vector3(.08f, .08f, .025f), white);
             }
             else if (hero.Symbol == "bolt") Line(root, new[] { c + new Vector3(.08f, .16f, 0), c + new Vector3(-.06f, .01f, 0), c + new Vector3(.05f, .01f, 0), c + new Vector3(-.07f, -.16f, 0) }, .045f, gold);
             else if (hero.Symbol == "star")
@@ -171,7 +171,7 @@ namespace HeroWobbly
             else if (hero.Symbol == "bat") Line(root, new[] { c + new Vector3(-.2f, .09f, 0), c + new Vector3(-.11f, -.07f, 0), c + new Vector3(-.06f, .03f, 0), c + new Vector3(0, -.11f, 0), c + new Vector3(.06f, .03f, 0), c + new Vector3(.11f, -.07f, 0), c + new Vector3(.2f, .09f, 0) }, .055f, gold);
             else if (hero.Symbol == "S") Line(root, new[] { c + new Vector3(.1f, .13f, 0), c + new Vector3(-.1f, .13f, 0), c + new Vector3(-.1f, 0, 0), c + new Vector3(.1f, 0, 0), c + new Vector3(.1f, -.13f, 0), c + new Vector3(-.1f, -.13f, 0) }, .04f, gold);
             else if (hero.Symbol == "W") Line(root, new[] { c + new Vector3(-.17f, .1f, 0), c + new Vector3(-.09f, -.12f, 0), c + new Vector3(0, .05f, 0), c + new Vector3(.09f, -.12f, 0), c + new Vector3(.17f, .1f, 0) }, .04f, gold);
-            else for (int i = -1; i <= 1; i++) Line(root, new[] { c + new Vector3(i * .09f, .11f, 0), c + new Vector3(i * .09f - .035f, -.1f, 0) }, .025f, dark);
+            else for (int i = -1; i <= 1; i++) Line(root, new[] { c + new Vector3(i * .09f, .11f, 0), c + new Vector3(i * .09f - .035f, -.1f, 0) }, .025f, energy);
         }
         private void Accessories(PlayerBody body, Transform hip)
         {
@@ -185,7 +185,7 @@ namespace HeroWobbly
                 root.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh; var cape = root.gameObject.AddComponent<MeshRenderer>(); ours.Add(cape);
                 cape.sharedMaterial = hero.Name == "Batman" ? black : MakeMaterial(new Color(.65f, .015f, .055f));
             }
-            if (hero.Name == "Captain America" && body.GetLeftHand()) { Transform hand = body.GetLeftHand().transform; Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .13f), Quaternion.identity, new Vector3(.7f, .7f, .09f), MakeMaterial(new Color(.7f, .025f, .07f))); Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .17f), Quaternion.identity, new Vector3(.52f, .52f, .065f), white); Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .2f), Quaternion.identity, new Vector3(.35f, .35f, .04f), red); }
+            if (hero.Name == "Captain America" && body.GetLeftHand()) { Transform hand = body.GetLeftHand().transform; Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .13f), Quaternion.identity, new Vector3(.7f, .7f, .09f), MakeMaterial(new Color(.7f, .025f, .07f))); Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .17f), Quaternion.identity, new Vector3(.52f, .52f, .065f), white); Shape(PrimitiveType.Sphere, hand, new Vector3(0, 0, .2f), Quaternion.identity, new Vector3(.35f, .35f, .04f), main); }
             if (hero.Name == "Thor" && body.GetRightHand()) { Transform hand = body.GetRightHand().transform; Shape(PrimitiveType.Cylinder, hand, Vector3.up * .1f, Quaternion.identity, new Vector3(.06f, .26f, .06f), black); Shape(PrimitiveType.Cube, hand, Vector3.up * .43f, Quaternion.identity, new Vector3(.43f, .25f, .25f), white); }
             if (hero.Name == "Aquaman" && body.GetRightHand())
             {
