@@ -1,5 +1,4 @@
 using System;
-using Rewired.Platforms.Windows.XInput;
 using UnityEngine;
 
 namespace HeroWobbly

@@ -473,7 +473,7 @@ namespace HeroWobbly
                 }
                 else
                 {
-                    Vector3 desired = (view.transform.forward * pad.Vertical + view.transform.right * pad.Horizontal);
+                    Vector3 desired = view.transform.forward * pad.Vertical + view.transform.right * pad.Horizontal;
                     if (pad.Held(Controls.A))
                     {
                         desired += Vector3.up;
@@ -548,8 +548,7 @@ namespace HeroWobbly
             // While a travel window is open, the whole body is capped at Speed.
             if (Time.time < travelUntil)
             {
-                Vector3 velocity = Hip.velocity;
-                if (velocity.magnitude > Speed)
+                if (Hip.velocity.magnitude > Speed)
                 {
                     Body.SetRagdollVelocity(Hip.velocity.normalized * Speed);
                 }
@@ -798,8 +797,7 @@ namespace HeroWobbly
 
         void Climb()
         {
-            Vector3 forward = Vector3.ProjectOnPlane(view.transform.forward, Vector3.up);
-            forward = forward.normalized;
+            Vector3 forward = Vector3.ProjectOnPlane(view.transform.forward, Vector3.up).normalized;
             // Needs a static, near-vertical wall (|normal.y| at most 0.35) within 1.6 m ahead.
             if (!Cast(Hip.position + Vector3.up * 0.4f, forward, 1.6f, out RaycastHit wall))
             {

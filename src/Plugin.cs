@@ -1,9 +1,7 @@
 using System;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Rewired;
 using UnityEngine;
 
 namespace HeroWobbly
